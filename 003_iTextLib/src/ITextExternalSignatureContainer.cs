@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using iText.Commons.Bouncycastle.Asn1;
 using iText.Commons.Bouncycastle.Cert;
 using iText.Kernel.Pdf;
 using iText.Signatures;

@@ -1,5 +1,4 @@
 using System.Security.Cryptography.X509Certificates;
-using iText.Kernel.Colors;
 using iText.Kernel.Geom;
 using iText.Kernel.Pdf.Annot;
 using iText.Signatures;
