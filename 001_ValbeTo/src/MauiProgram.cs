@@ -1,8 +1,9 @@
 using ValbeTo.Common;
 using ValbeTo.MacCatalyst.Signing;
 using CommunityToolkit.Maui;
-using CommunityToolkit.Maui.Core;
+#if MACCATALYST
 using Microsoft.Maui.Controls.Handlers.Items2;
+#endif
 using Microsoft.Maui.LifecycleEvents;
 using Microsoft.Extensions.DependencyInjection;
 using Net.Pkcs11Interop.Common;
@@ -34,10 +35,12 @@ public static class MauiProgram
         builder.UseMauiApp<App>()
             .UseMauiCommunityToolkit()
             .ConfigureSyncfusionToolkit()
+#if MACCATALYST
             .ConfigureMauiHandlers(handlers =>
             {
                 handlers.AddHandler<CollectionView, CollectionViewHandler2>();
             })
+#endif
             .ConfigureFonts(fonts =>
             {
                 fonts.AddFont("OpenSans-Regular.ttf", "OpenSansRegular");
@@ -47,6 +50,7 @@ public static class MauiProgram
             });
 
         // MacCatalyst lifecycle: start/terminate signer process and close sign session
+#if MACCATALYST
         builder.ConfigureLifecycleEvents(events =>
         {
             events.AddiOS(ios => 
@@ -92,6 +96,7 @@ public static class MauiProgram
                 });
             });
         });
+#endif
 
         // Register all platform-specific services
         builder.Services.AddSingleton<ValbeTo.Signing.ISigningService, SigningServiceMacOS>();

@@ -1,9 +1,6 @@
-using ValbeTo.Platforms.MacCatalyst;
-using CommunityToolkit.Maui.Behaviors;
 using Microsoft.Maui.Controls.Platform;
 using Microsoft.Maui.Graphics;
 using System.Diagnostics;
-using UIKit;
 
 namespace ValbeTo.Common;
 

@@ -1,8 +1,9 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.PlatformConfiguration;
-using CommunityToolkit.Maui.Behaviors;
 using Microsoft.Maui.Handlers;
+#if MACCATALYST
 using ValbeTo.Platforms.MacCatalyst; // Przestrzeń nazw, w której jest CursorExtensions
+#endif
 
 namespace ValbeTo.Common;
 
@@ -51,7 +52,9 @@ public class CursorBehavior
     {
         // Without a handler there is no native view yet. HandlerChanged applies the cursor once
         // one exists.
+#if MACCATALYST
         if (visualElement.Handler?.MauiContext is not null)
             visualElement.SetCustomCursor(GetCursor(visualElement), visualElement.Handler.MauiContext);
+#endif
     }
 }

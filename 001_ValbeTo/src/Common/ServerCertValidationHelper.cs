@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
-using CommunityToolkit.Maui.Core.Extensions;
 using System.Text.Json;
 using RestSharp;
 
@@ -31,7 +30,7 @@ public static class ServerCertValidationHelper
         // When the flag is off the options stay untouched and default validation applies.
         if (_ignoreCertErrors)
         {
-            options.RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
+            options.RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => true;
         }
     }
 }
