@@ -5,9 +5,9 @@ namespace ValbeTo;
 /// </summary>
 public static class ServiceHelper
 {
-    public static IServiceProvider? Services { get; private set; }
+    private static IServiceProvider? _services;
 
-    public static void Initialize(IServiceProvider serviceProvider) => Services = serviceProvider;
+    public static void Initialize(IServiceProvider serviceProvider) => _services = serviceProvider;
 
-    public static T? GetService<T>() where T : class => Services?.GetService<T>();
+    public static T? GetService<T>() where T : class => _services?.GetService<T>();
 }

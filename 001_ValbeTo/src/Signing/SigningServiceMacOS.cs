@@ -45,6 +45,9 @@ public class SigningServiceMacOS : ISigningService
                 startInfo.ArgumentList.Add(module);
 
             var signer = Process.Start(startInfo)!;
+            // A new process says it is ready anew.
+            if (_ready.Task.IsCompleted)
+                _ready = new(TaskCreationOptions.RunContinuationsAsynchronously);
             var ready = _ready;
             _signer = signer;
             return Task.Run(() =>

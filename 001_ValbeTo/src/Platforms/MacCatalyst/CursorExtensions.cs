@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using Foundation;
 using Microsoft.Maui.Platform;
 using ObjCRuntime;
 using UIKit;
@@ -57,9 +56,9 @@ public static class CursorExtensions
         void_objc_msgSend(nsCursor, Selector.GetHandle("set"));
     }
 
-    [DllImport(Constants.ObjectiveCLibrary, EntryPoint = "objc_msgSend")]
+    [DllImport(ObjCRuntime.Constants.ObjectiveCLibrary, EntryPoint = "objc_msgSend")]
     private static extern IntPtr IntPtr_objc_msgSend(IntPtr receiver, IntPtr selector);
 
-    [DllImport(Constants.ObjectiveCLibrary, EntryPoint = "objc_msgSend")]
+    [DllImport(ObjCRuntime.Constants.ObjectiveCLibrary, EntryPoint = "objc_msgSend")]
     private static extern void void_objc_msgSend(IntPtr receiver, IntPtr selector);
 }
