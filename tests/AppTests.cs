@@ -1,6 +1,7 @@
 using System.Net.Security;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Hosting;
 using RestSharp;
 using ValbeTo.Common;
 using ValbeTo.PageModels;
@@ -12,10 +13,13 @@ namespace ValbeTo.Tests;
 [Collection("App")]
 public class AppTests
 {
+    // CreateMauiApp sets Pkcs11Interop's platform, which a process can do only once.
+    private static readonly Lazy<MauiApp> MauiApp = new(MauiProgram.CreateMauiApp);
+
     [Fact]
     public void StartHandsOutTheMainPageThroughTheShell()
     {
-        var app = MauiProgram.CreateMauiApp();
+        var app = MauiApp.Value;
 
         var page = app.Services.GetRequiredService<MainPage>();
         var shellContent = new AppShell().CurrentItem.CurrentItem.CurrentItem;
@@ -23,6 +27,23 @@ public class AppTests
         Assert.Same(app.Services.GetRequiredService<MainPageModel>(), page.model);
         Assert.NotNull(app.Services.GetRequiredService<SigningManager>());
         Assert.Same(page, shellContent.ContentTemplate.CreateContent());
+    }
+
+    [Fact]
+    public void SummaryQuitsOnlyWhenEveryDocumentIsSigned()
+    {
+        var page = MauiApp.Value.Services.GetRequiredService<MainPage>();
+        AttStatus Status(SignatureStatus status) => new() { status = status };
+
+        var allSigned = page.GetSummaryText([Status(SignatureStatus.Signed), Status(SignatureStatus.Signed)], out var allText);
+        var oneFailed = page.GetSummaryText([Status(SignatureStatus.Signed), Status(SignatureStatus.SignDocumentFailed)], out var failedText);
+        var onlyFailure = page.GetSummaryText([Status(SignatureStatus.NetworkError)], out _);
+
+        Assert.True(allSigned);
+        Assert.Contains("2", allText);
+        Assert.False(oneFailed);
+        Assert.Contains("Liczba niepodpisanych dokumentów: 1", failedText);
+        Assert.False(onlyFailure);
     }
 
     [Fact]

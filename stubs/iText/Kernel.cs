@@ -35,7 +35,7 @@ namespace iText.Kernel.Pdf
         public static readonly PdfName Adobe_PPKLite = new("Adobe.PPKLite");
         public static readonly PdfName Adbe_pkcs7_detached = new("adbe.pkcs7.detached");
 
-        public PdfName(string name) => Value = "/" + name;
+        internal PdfName(string name) => Value = "/" + name;
 
         internal string Value { get; }
     }
