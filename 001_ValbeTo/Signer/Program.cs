@@ -69,17 +69,16 @@ JsonObject List()
         using (session)
         {
             var loginRequired = slot.GetTokenInfo().TokenFlags.LoginRequired;
-            foreach (var certificate in session.FindAllObjects(new List<IObjectAttribute> { factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE) }))
+            foreach (var (der, id) in Certificates(session))
             {
-                var values = session.GetAttributeValue(certificate, new List<CKA> { CKA.CKA_VALUE, CKA.CKA_ID });
                 certificates.Add(new JsonObject
                 {
-                    ["der"] = Convert.ToBase64String(values[0].GetValueAsByteArray()),
+                    ["der"] = Convert.ToBase64String(der),
                     ["module"] = module,
                     ["pinRequired"] = loginRequired,
                     // A token hides its private keys until login; the public key of the pair stands for them.
-                    ["hasPrivateKey"] = FindKey(session, CKO.CKO_PRIVATE_KEY, values[1].GetValueAsByteArray()) != null
-                                        || FindKey(session, CKO.CKO_PUBLIC_KEY, values[1].GetValueAsByteArray()) != null
+                    ["hasPrivateKey"] = FindKey(session, CKO.CKO_PRIVATE_KEY, id) != null
+                                        || FindKey(session, CKO.CKO_PUBLIC_KEY, id) != null
                 });
             }
         }
@@ -95,14 +94,13 @@ JsonObject Sign(string module, string thumbprint, string? pin, byte[] hash)
     {
         using (session)
         {
-            foreach (var certificate in session.FindAllObjects(new List<IObjectAttribute> { factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE) }))
+            foreach (var (der, id) in Certificates(session))
             {
-                var values = session.GetAttributeValue(certificate, new List<CKA> { CKA.CKA_VALUE, CKA.CKA_ID });
-                if (!Convert.ToHexString(SHA1.HashData(values[0].GetValueAsByteArray())).Equals(thumbprint, StringComparison.OrdinalIgnoreCase))
+                if (!Convert.ToHexString(SHA1.HashData(der)).Equals(thumbprint, StringComparison.OrdinalIgnoreCase))
                     continue;
                 if (!string.IsNullOrEmpty(pin))
                     session.Login(CKU.CKU_USER, pin);
-                var key = FindKey(session, CKO.CKO_PRIVATE_KEY, values[1].GetValueAsByteArray());
+                var key = FindKey(session, CKO.CKO_PRIVATE_KEY, id);
                 if (key == null)
                     return Error("no_private_key");
                 var digestInfo = Convert.FromHexString("3031300D060960864801650304020105000420").Concat(hash).ToArray();
@@ -113,6 +111,12 @@ JsonObject Sign(string module, string thumbprint, string? pin, byte[] hash)
     }
     return Error("certificate_not_found");
 }
+
+// Each certificate object's DER and CKA_ID.
+IEnumerable<(byte[] Der, byte[] Id)> Certificates(ISession session) =>
+    session.FindAllObjects(new List<IObjectAttribute> { factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE) })
+        .Select(certificate => session.GetAttributeValue(certificate, new List<CKA> { CKA.CKA_VALUE, CKA.CKA_ID }))
+        .Select(values => (values[0].GetValueAsByteArray(), values[1].GetValueAsByteArray()));
 
 IObjectHandle? FindKey(ISession session, CKO keyClass, byte[] id) =>
     session.FindAllObjects(new List<IObjectAttribute>
