@@ -65,8 +65,11 @@ public partial class MainPage : ContentPage
             await LoadSettingsAsync();
             ServerCertValidationHelper.ApplyServerCertValidationBasedOnSettings(settingsData ?? new SettingsData());
 
-            // Load certificates
-            await LoadCertificates(false);
+            // Load certificates; ticking the checkbox for the saved setting loads them itself
+            if (settingsData?.ShowAllCertificates == true && !showAllCertsCheckBox.IsChecked)
+                showAllCertsCheckBox.IsChecked = true;
+            else
+                await LoadCertificates(showAllCertsCheckBox.IsChecked);
         }
         catch (TimeoutException ex)
         {

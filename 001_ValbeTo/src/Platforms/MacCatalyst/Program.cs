@@ -38,7 +38,7 @@ public class AppDelegate : MauiUIApplicationDelegate
             LoadUrlParams(absoluteString);
 
             logger.Log("AppDelegate OpenUrl called");
-            logger.Log("url:"+ absoluteString );
+            logger.Log("url:"+ new Uri(absoluteString).GetLeftPart(UriPartial.Path) );
             logger.Log("endpoint:" + MauiProgram.endpoint);
             logger.Log("hashendpoint:" + MauiProgram.hashEndpoint);
             logger.Log("reportId:" + MauiProgram.reportId);
