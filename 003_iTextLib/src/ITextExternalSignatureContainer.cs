@@ -34,8 +34,7 @@ namespace iTextLib
             {
                 // Reads the byte ranges iText supplies, which exclude the reserved signature gap,
                 // so the hash matches what the deferred signature must cover.
-                var hash = DigestAlgorithms.Digest(inputStream, HashAlgorithm);
-                this.DocumentHash = hash;
+                this.DocumentHash = DigestAlgorithms.Digest(inputStream, HashAlgorithm);
 
                 // An empty container leaves the reserved space zero-filled. That space is replaced
                 // once the signed hash is returned.
@@ -84,22 +83,20 @@ namespace iTextLib
             {
                 // PdfPKCS7 expects iText certificate wrappers, so each BouncyCastle certificate is
                 // wrapped in the same order, signer first.
-                var chain1 = new IX509Certificate[this.chain.Length];
+                var wrappedChain = new IX509Certificate[this.chain.Length];
 
-                for (int i = 0; i < chain1.Length; i++)
+                for (int i = 0; i < wrappedChain.Length; i++)
                 {
-                    chain1[i] = new X509CertificateBC(this.chain[i]);
+                    wrappedChain[i] = new X509CertificateBC(this.chain[i]);
                 }
 
-                PdfPKCS7 signature = new PdfPKCS7(null, chain1, HashAlgorithm, false);
+                PdfPKCS7 signature = new PdfPKCS7(null, wrappedChain, HashAlgorithm, false);
 
                 signature.SetExternalSignatureValue(_signedHash, null, "RSA");
 
                 // Uses the stored original hash rather than hashing inputStream, so the signed
                 // value stays consistent with what was sent out.
-                var encodedSignature = signature.GetEncodedPKCS7(_hash, this.CryptographicStandard, null, null, null);;
-
-                return encodedSignature;
+                return signature.GetEncodedPKCS7(_hash, this.CryptographicStandard, null, null, null);
             }
             catch (System.IO.IOException ioe)
             {

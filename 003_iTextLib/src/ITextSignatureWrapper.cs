@@ -273,8 +273,7 @@ namespace iTextLib
             // writing into resultStream.
             PdfSigner.SignDeferred(signer.GetDocument(), cfg.SignatureName, resultStream, external);
 
-            var signedDocument = resultStream.ToArray();
-            return signedDocument;
+            return resultStream.ToArray();
         }
 
         /// <summary>
