@@ -60,7 +60,7 @@ public static class MauiProgram
                     // Start signer process when app launches
                     var logger = new Common.Logger();
                     logger.Log("=== ValbeTo Started ===");
-                    logger.Log("App version: 3.0.0.0");
+                    logger.Log($"App version: {Common.Constants.APP_VERSION}");
                     logger.Log($"Platform: macOS / Mac Catalyst");
                     logger.Log($"Log file: {logger.LogFilePath}");
                     

@@ -258,15 +258,15 @@ public partial class MainPage : ContentPage
                     model.SelectedCertificate = selectedCert;
 
                     // Reset the selection so the CollectionView picks it up
-					(CertificatesView as SelectableItemsView).SelectedItem = null;
-					(CertificatesView as SelectableItemsView).SelectedItem = selectedCert;
+					CertificatesView.SelectedItem = null;
+					CertificatesView.SelectedItem = selectedCert;
                     model.IsLoading = false;
 
                     // Dispatch again to ensure the CollectionView processes the selection
                     Dispatcher.Dispatch(() =>
                     {
-                        (CertificatesView as SelectableItemsView).SelectedItem = null;
-                        (CertificatesView as SelectableItemsView).SelectedItem = selectedCert;
+                        CertificatesView.SelectedItem = null;
+                        CertificatesView.SelectedItem = selectedCert;
                     });
                 });
             }
@@ -299,9 +299,7 @@ public partial class MainPage : ContentPage
     {
         List<string> Base64CertList = new();
 
-        string stringBase64CertificateReq = Convert.ToBase64String(certificate.RawData!);
-
-        Base64CertList.Add(stringBase64CertificateReq);
+        Base64CertList.Add(Convert.ToBase64String(certificate.RawData!));
         return Base64CertList;
     }
 
